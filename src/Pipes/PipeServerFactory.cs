@@ -1,0 +1,41 @@
+using System.IO.Pipes;
+
+namespace VelvaBex.Pipes
+{
+
+	/// <summary>
+	/// Factory for creating instances of NamedPipeServerStream
+	/// </summary>
+	internal static class PipeServerFactory
+	{
+		/// <summary>
+		/// Attempts to create a named pipe server stream based on the specified pipe name and direction
+		/// </summary>
+		/// <param name="pipeName">Name of the pipe to create</param>
+		/// <param name="pipeSecurity">Pipe Access Security</param>
+		/// <returns>The create NamedPipeServerStream instance</returns>
+		public static NamedPipeServerStream CreateAndConnectPipe(string pipeName, PipeSecurity pipeSecurity)
+		{
+			NamedPipeServerStream pipeServer = CreatePipe(pipeName, pipeSecurity);
+			pipeServer.WaitForConnection();
+			return pipeServer;
+		}
+
+		/// <summary>
+		/// Attempts to create a named pipe server stream based on the specified pipe name and direction
+		/// </summary>
+		/// <param name="pipeName">Name of the pipe to create</param>
+		/// <param name="pipeSecurity">Pipe Access Security</param>
+		/// <returns>The create NamedPipeServerStream instance</returns>
+		public static NamedPipeServerStream CreatePipe(string pipeName, PipeSecurity pipeSecurity)
+		{
+			return new NamedPipeServerStream(
+				pipeName,
+				PipeDirection.InOut,
+				4,
+				PipeTransmissionMode.Message,
+				PipeOptions.WriteThrough | PipeOptions.Asynchronous,
+				0, 0, pipeSecurity);
+		}
+	}
+}
