@@ -29,6 +29,12 @@ namespace VelvaBex.Pipes
 		/// <returns>The create NamedPipeServerStream instance</returns>
 		public static NamedPipeServerStream CreatePipe(string pipeName, PipeSecurity pipeSecurity)
 		{
+			// Off Windows the pipe has no message mode and no access rules; Server reads lines, so
+			// a byte pipe serves the same.
+			if (System.Environment.OSVersion.Platform != System.PlatformID.Win32NT)
+			{
+				return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 4, PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous);
+			}
 			return new NamedPipeServerStream(
 				pipeName,
 				PipeDirection.InOut,

@@ -53,7 +53,7 @@ namespace VelvaBex.Pipes
             }
             if (!File.Exists(@"C:\\tini\\obromex.ini")) 
             {
-                File.Create(@"C:\\tini\\obromex.ini");
+                File.Create(@"C:\\tini\\obromex.ini").Close();
             }
             if (!Directory.Exists(@"C:\\Logs\\"))
             {
@@ -403,6 +403,7 @@ namespace VelvaBex.Pipes
                 var errmsg = string.Format("Error,{0}", "Invalid userName Or Code");
                 pipe.WriteLine(errmsg);
                 pipe.Flush();
+                return;
             }
             try
             {
@@ -487,6 +488,7 @@ namespace VelvaBex.Pipes
                 var errmsg = string.Format("Error,{0}", "Invalid params");
                 pipe.WriteLine(errmsg);
                 pipe.Flush();
+                return;
             }
             try
             {
@@ -569,12 +571,14 @@ namespace VelvaBex.Pipes
                 var errmsg = string.Format("Error,{0}", "Invalid secret");
                 pipe.WriteLine(errmsg);
                 pipe.Flush();
+                return;
             }
             if (String.IsNullOrEmpty(state))
             {
                 var errmsg = string.Format("Error,{0}", "Invalid state");
                 pipe.WriteLine(errmsg);
                 pipe.Flush();
+                return;
             }
             try
             {
