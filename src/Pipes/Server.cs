@@ -631,7 +631,7 @@ namespace VelvaBex.Pipes
                     ValidIssuer = cpSettings.TWServerUrl,
                     ValidAudiences = new[] { cpSettings.TWClientID },
                     IssuerSigningKeys = oidcWellKnownEndpoints.SigningKeys,
-                    ClockSkew = DateTime.UtcNow - DateTime.Now
+                    ClockSkew = (DateTime.UtcNow - DateTime.Now).Duration()
                 };
                 SecurityToken validatedToken;
                 var handler = new JwtSecurityTokenHandler();
