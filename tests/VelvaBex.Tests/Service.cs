@@ -36,10 +36,10 @@ namespace VelvaBex.Tests
                     client.Connect(5000);
                     var writer = new StreamWriter(client) { AutoFlush = true };
                     var reader = new StreamReader(client);
-                    writer.WriteLine(requests[0]);
                     string first;
                     try
                     {
+                        writer.WriteLine(requests[0]);
                         first = reader.ReadLine();
                     }
                     catch (IOException) when (attempt < 10)
