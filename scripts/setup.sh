@@ -15,7 +15,8 @@ done
 cert=stubs/SignInServer/cert
 if [ ! -f $cert/cert.pem ]; then
   mkdir -p $cert
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+  # A subject of its own: cert-sync files certificates by subject, and loses one that replaces another.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost/OU=$(openssl rand -hex 8)" -addext subjectAltName=DNS:localhost \
     -keyout $cert/key.pem -out $cert/cert.pem 2>/dev/null
 fi
 cert-sync --quiet --user $cert/cert.pem
