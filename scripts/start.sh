@@ -11,6 +11,6 @@ dotnet stubs/SignInServer/bin/Debug/net10.0/SignInServer.dll --port 5443 --code 
   --cert stubs/SignInServer/cert/cert.pem --key stubs/SignInServer/cert/key.pem > run/signin.log 2>&1 &
 echo $! > run/signin.pid
 mono examples/InstallerExample/bin/Debug/net48/InstallerExample.exe settings https://localhost:5443 "" "" 1.0 > /dev/null
-mono-service -l:"$PWD/run/velvabex.lock" -d:"$PWD/run" src/bin/Debug/net48/VelvaBex.exe
+mono-service -l:"$PWD/run/velvabex.lock" -d:"$PWD/run" "$PWD/src/bin/Debug/net48/VelvaBex.exe"
 sleep 2
 cat run/signin.log "run/c:\\logs\\tw_ns.txt"
