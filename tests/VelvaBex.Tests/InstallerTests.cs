@@ -21,10 +21,12 @@ namespace VelvaBex.Tests
         static readonly Func<string, bool> Log = line => true;
 
         /// <summary>
-        /// Makes the provider's DLLs in two source folders and installs them into two others.
+        /// Makes the provider's DLLs in two source folders and installs them into two others, on
+        /// a registry without the provider's keys.
         /// </summary>
         static string[] Install(CredentialProviderInstaller installer)
         {
+            installer.RemoveRegistrySettings(Log);
             string root = Path.Combine(Path.GetTempPath(), "velvabex-cp-" + Guid.NewGuid().ToString("N"));
             string[] folders = { root + "/src64", root + "/src32", root + "/sys64", root + "/sys32" };
             foreach (string folder in folders)
