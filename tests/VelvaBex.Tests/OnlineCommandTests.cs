@@ -104,6 +104,8 @@ namespace VelvaBex.Tests
             string[] attempt = Service.Send("LoginRequest")[0].Split(',');
             string confirm = "LoginConfirm," + attempt[1] + ",";
             Assert.Equal(new[] { "Pending,No Content." }, Service.Send(confirm + attempt[2]));
+            // An empty field gets one error line; the next request still gets its own reply.
+            Assert.Equal(new[] { "Error,Invalid secret", "ObroMex Authorization Status" }, Service.Send("LoginConfirm,," + attempt[2], "Status"));
 
             // The phone approves with its public key; the key's content is not read here, since the
             // licensed component that would encrypt with it refuses.
