@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Net;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 
@@ -25,7 +26,20 @@ namespace VelvaBex.Pipes
 		/// </summary>
 		public bool IsConnected { get; private set; }
 
-		private readonly BinaryFormatter _binaryFormatter = new BinaryFormatter();
+		private readonly BinaryFormatter _binaryFormatter = new BinaryFormatter { Binder = new OwnTypeBinder() };
+
+		/// <summary>
+		/// Lets the formatter make no type but T, so a message can build no other object
+		/// </summary>
+		private class OwnTypeBinder : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				if (typeName != typeof(T).FullName)
+					throw new SerializationException(string.Format("Expected {0} but read {1}", typeof(T).FullName, typeName));
+				return typeof(T);
+			}
+		}
 
 		/// <summary>
 		/// Constructs and initializes the reader with the specified underlying pipe stream
@@ -65,7 +79,15 @@ namespace VelvaBex.Pipes
 		private T ReadObject(int len)
 		{
 			byte[] buffer = new byte[len];
-			BaseStream.Read(buffer, 0, len);
+			// A pipe may give a long message over several reads
+			int read = 0;
+			while (read < len)
+			{
+				int count = BaseStream.Read(buffer, read, len - read);
+				if (count == 0)
+					throw new IOException(string.Format("Expected {0} bytes but read {1}", len, read));
+				read += count;
+			}
 
 			using (MemoryStream stream = new MemoryStream(buffer))
 			{

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Threading;
 using VelvaBex.Pipes;
@@ -86,6 +87,30 @@ namespace VelvaBex.Tests
                 Service.Send("OfflineLoginConfirm,CORP,,123", "Status"));
             // A user with nothing stored gets no password.
             Assert.Equal(new[] { "Error\tError, Confirm failed.\tend" }, Service.Send("OfflineLoginConfirm,CORP,nobody,000000000000"));
+        }
+
+        [Fact]
+        public void PipeStreamReaderReadsWholeMessagesOfItsOwnTypeOnly()
+        {
+            using (var server = new NamedPipeServerStream("VelvaBexReaderTest", PipeDirection.InOut))
+            using (var client = new NamedPipeClientStream(".", "VelvaBexReaderTest", PipeDirection.InOut))
+            {
+                string large = new string('x', 1 << 20);
+                var writing = new Thread(() =>
+                {
+                    server.WaitForConnection();
+                    new PipeStreamWriter<string>(server).WriteObject(large);
+                    new PipeStreamWriter<object>(server).WriteObject(new Version(1, 0));
+                });
+                writing.Start();
+                client.Connect(5000);
+                var reader = new PipeStreamReader<string>(client);
+                // A message longer than one read of the pipe gives is read whole.
+                Assert.Equal(large, reader.ReadObject());
+                // A message of another type is refused before any object of it is made.
+                Assert.Throws<SerializationException>(() => reader.ReadObject());
+                writing.Join();
+            }
         }
 
         [Fact]
