@@ -39,10 +39,8 @@ namespace VelvaBex.Util
                     cpSettings.TWServerUrl = ToUnprotectedString(GetObroMexSetting(subKey, "TWServerUrl")).Trim();
                     cpSettings.TWClientID = ToUnprotectedString(GetObroMexSetting(subKey, "TWClientID")).Trim();
                     cpSettings.TWSecret = ToUnprotectedString(GetObroMexSetting(subKey, "TWSecret")).Trim();
-                    // MachineID and MachineUserID are read without decryption, unlike the
-                    // installer, which stores them encrypted.
-                    cpSettings.MachineID = GetObroMexSetting(subKey, "MachineID").Trim();
-                    cpSettings.MachineUserID = GetObroMexSetting(subKey, "MachineUserID").Trim();
+                    cpSettings.MachineID = ToUnprotectedString(GetObroMexSetting(subKey, "MachineID")).Trim();
+                    cpSettings.MachineUserID = ToUnprotectedString(GetObroMexSetting(subKey, "MachineUserID")).Trim();
                     cpSettings.TWVersion = ToUnprotectedString(GetObroMexSetting(subKey, "TWVersion")).Trim();
                     string statusValue = GetObroMexSetting(subKey, "TWRegistrationStatus").Trim();
                     cpSettings.TWRegistrationStatus = !string.IsNullOrEmpty(statusValue) && statusValue == "true" ? true : false;

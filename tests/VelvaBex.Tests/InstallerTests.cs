@@ -99,13 +99,16 @@ namespace VelvaBex.Tests
                 Assert.Equal(new { TWServerUrl = "https://localhost:5443", TWClientID = "client-1", TWSecret = "", TWVersion = "2.1", TWRegistrationStatus = true }, settings);
             }
 
+            // A value left null is saved as empty; both readers decrypt the machine's ids.
             installer.SaveObroMexSettings(new CredentialProviderInstaller.CredentialProviderSettings
             {
-                TWServerUrl = "https://localhost:6443", TWClientID = "client-2", TWSecret = "secret-2", MachineID = "m", MachineUserID = "u", TWVersion = "2.2"
+                TWServerUrl = "https://localhost:6443", TWClientID = "client-2", TWSecret = "secret-2", MachineID = "m", MachineUserID = "u"
             });
             saved = installer.GetObroMexSettings();
-            Assert.Equal(new[] { "https://localhost:6443", "client-2", "secret-2", "m", "u", "2.2" },
+            read = new CustomTWCPInstaller().GetObroMexSettings();
+            Assert.Equal(new[] { "https://localhost:6443", "client-2", "secret-2", "m", "u", "" },
                 new[] { saved.TWServerUrl, saved.TWClientID, saved.TWSecret, saved.MachineID, saved.MachineUserID, saved.TWVersion });
+            Assert.Equal(new[] { "m", "u" }, new[] { read.MachineID, read.MachineUserID });
             Assert.False(saved.TWRegistrationStatus);
         }
 

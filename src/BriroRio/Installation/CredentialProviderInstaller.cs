@@ -146,11 +146,12 @@ namespace BriroRio.Installation
         }
 
         /// <summary>
-        /// Encrypts the UTF-8 bytes and returns Base64 text suitable for a registry string value.
+        /// Encrypts the UTF-8 bytes and returns Base64 text suitable for a registry string value;
+        /// null is kept as empty.
         /// </summary>
         public string ToProtectedString(string value)
         {
-            return Convert.ToBase64String(Protect(Encoding.UTF8.GetBytes(value)));
+            return Convert.ToBase64String(Protect(Encoding.UTF8.GetBytes(value ?? "")));
         }
 
         /// <summary>
