@@ -537,12 +537,12 @@ namespace VelvaBex.Pipes
                             string encryptpartedTWPublicKey = ObroMexCryptoLib.EncryptPassword(myAes);
                             encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(publicKey, encryptpartedTWPublicKey, publicKeyType, PublicKeyHeaders, log);
                             m_parser.AddObromexIniSetting(userName, "ENCRYPTEDSEGMENT", encryptedSegment);
+                            m_parser.SaveObromexIniSetting();
                         }
                         catch (Exception ex)
                         {
                             log.Error("Exception : " + ex.Message.ToString());
                         }
-                        m_parser.SaveObromexIniSetting();
                     }
 
                 }
@@ -706,12 +706,12 @@ namespace VelvaBex.Pipes
                                     string encryptpartedTWPublicKey = ObroMexCryptoLib.EncryptPassword(myAes);
                                     encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(samplePublicKey, encryptpartedTWPublicKey, publicKeyType, PublicKeyHeaders, log);
                                     m_parser.AddObromexIniSetting(ulog, "ENCRYPTEDSEGMENT", encryptedSegment);
+                                    m_parser.SaveObromexIniSetting();
                                 }
                                 catch (Exception ex)
                                 {
                                     log.Error("Exception : " + ex.Message.ToString());
                                 }
-                                m_parser.SaveObromexIniSetting();
                             }
 
                         }

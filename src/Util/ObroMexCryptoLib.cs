@@ -229,7 +229,7 @@ namespace VelvaBex.Util
                             }
                             catch (Exception)
                             {
-
+                                throw;
                             }
 
 
@@ -284,6 +284,7 @@ namespace VelvaBex.Util
                 catch (Exception ex)
                 {
                     log.Info("ex  " + ex.ToString());
+                    throw;
                 }
                 return Convert.ToBase64String(ECTool.OutputMessageB);
             }
@@ -313,6 +314,7 @@ namespace VelvaBex.Util
                     catch (Exception ex)
                     {
                         log.Info("ex  " + ex.ToString());
+                        throw;
                     }
                     
                     

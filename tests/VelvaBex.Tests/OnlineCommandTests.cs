@@ -107,6 +107,7 @@ namespace VelvaBex.Tests
             // An empty field gets one error line; the next request still gets its own reply.
             Assert.Equal(new[] { "Error,Invalid secret", "ObroMex Authorization Status" }, Service.Send("LoginConfirm,," + attempt[2], "Status"));
 
+            string stored = File.ReadAllText(Service.IniPath);
             // The phone approves with its public key; the key's content is not read here, since the
             // licensed component that would encrypt with it refuses.
             Call("POST", "loginAttempts/" + attempt[0] + "/approve",
@@ -114,14 +115,8 @@ namespace VelvaBex.Tests
             Assert.Equal(new[] { "Error,Failed Verification.", "User\tCORP\tivy\tIvy-pw1\t0\tend" },
                 Service.Send(confirm + "another-state", confirm + attempt[2]));
 
-            var ini = new ObromexIniParser(Service.IniPath);
-            Assert.Equal("CORP", ini.GetObromexIniSetting("ivy", "DOMAIN"));
-            Assert.Equal("RSA", ini.GetObromexIniSetting("ivy", "PUBLICKEYTYPE"));
-            foreach (string key in new[] { "PUBLICKEY", "INITIALIZATIONVECTOR", "ENCRYPTEDPROTECTEDPASSWORD", "SCRAMBLEDAESKEY" })
-            {
-                Assert.NotEmpty(ini.GetObromexIniSetting("ivy", key));
-            }
-            Assert.Null(ini.GetObromexIniSetting("ivy", "ENCRYPTEDSEGMENT"));
+            // Without its key segment the offline login is stored not at all, rather than in part.
+            Assert.Equal(stored, File.ReadAllText(Service.IniPath));
         }
     }
 }

@@ -62,6 +62,7 @@ namespace VelvaBex.Tests
             using (Aes aes = ObroMexCryptoLib.CreateMyAes())
             {
                 var ini = new ObromexIniParser(Service.IniPath);
+                ini.AddObromexIniSetting("carol", "PUBLICKEYTYPE", "RSA");
                 ini.AddObromexIniSetting("carol", "INITIALIZATIONVECTOR", ObroMexCryptoLib.ByteArrayToStringHex(aes.IV));
                 ini.AddObromexIniSetting("carol", "ENCRYPTEDPROTECTEDPASSWORD", ObroMexCryptoLib.ByteArrayToStringHex(
                     ObroMexCryptoLib.EncryptProtectedPasswordToBytes_Aes("Pa55,word", aes.Key, aes.IV)));
@@ -69,14 +70,13 @@ namespace VelvaBex.Tests
                 ini.SaveObromexIniSetting();
                 code = ObroMexCryptoLib.EncryptPassword(aes);
             }
-            string oldKey = new ObromexIniParser(Service.IniPath).GetObromexIniSetting("carol", "SCRAMBLEDAESKEY");
+            string stored = File.ReadAllText(Service.IniPath);
 
-            Assert.Equal(new[] { "User\tCORP\tcarol\tPa55,word\t0\tend" }, Service.Send("OfflineLoginConfirm,CORP,carol," + code));
-
-            // The password is kept again, under a new key.
-            var after = new ObromexIniParser(Service.IniPath);
-            Assert.NotEqual(oldKey, after.GetObromexIniSetting("carol", "SCRAMBLEDAESKEY"));
-            Assert.NotNull(after.GetObromexIniSetting("carol", "ENCRYPTEDPROTECTEDPASSWORD"));
+            // The licensed component refuses a new key segment, so the password stays under the
+            // old key, and the code gives it again.
+            Assert.Equal(new[] { "User\tCORP\tcarol\tPa55,word\t0\tend", "User\tCORP\tcarol\tPa55,word\t0\tend" },
+                Service.Send("OfflineLoginConfirm,CORP,carol," + code, "OfflineLoginConfirm,CORP,carol," + code));
+            Assert.Equal(stored, File.ReadAllText(Service.IniPath));
         }
 
         [Fact]
