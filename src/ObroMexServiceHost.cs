@@ -108,12 +108,12 @@ namespace VelvaBex
         }
 
         /// <summary>
-        /// This only clears the flag that MonitorPipe polls; the pipe server itself is not stopped
-        /// here.
+        /// Clears the flag that MonitorPipe polls and stops the pipe server.
         /// </summary>
         public void PreStop()
         {
             bRunning = false;
+            tService.Stop();
         }
 
         public void MonitorPipe()
@@ -137,7 +137,7 @@ namespace VelvaBex
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = "VelvaBex";
         }
     }
 }

@@ -45,7 +45,7 @@ namespace VelvaBex.Pipes
 			}
 			catch
 			{
-				return null;
+				throw;
 			}
 		}
 

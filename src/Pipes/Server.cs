@@ -276,10 +276,10 @@ namespace VelvaBex.Pipes
                     return;
                 }
                 ActivationResponse resp = JsonConvert.DeserializeObject<ActivationResponse>(result);
-                if (resp == null || resp.clientId.Length < 0)
+                if (resp == null || String.IsNullOrEmpty(resp.clientId))
                 {
-                    log.Error("Invalid End point type:" + resp.clientId);
-                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + resp.clientId);
+                    log.Error("Invalid End point type:" + resp?.clientId);
+                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + resp?.clientId);
                     await pipe.FlushAsync();
                     return;
                 }
@@ -329,10 +329,10 @@ namespace VelvaBex.Pipes
                     return;
                 }
                 RegisterNewUserResponse resp = JsonConvert.DeserializeObject<RegisterNewUserResponse>(result);
-                if (resp == null || resp.machineUserId.Length < 0)
+                if (resp == null || String.IsNullOrEmpty(resp.machineUserId))
                 {
-                    log.Error("Invalid End point type:" + resp.machineUserId);
-                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + resp.machineUserId);
+                    log.Error("Invalid End point type:" + resp?.machineUserId);
+                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + resp?.machineUserId);
                     await pipe.FlushAsync();
                     return;
                 }
@@ -441,17 +441,17 @@ namespace VelvaBex.Pipes
                 var response = GetUrl(authRequest, 20000);
                 log.Debug("recieved auth " + (String.IsNullOrEmpty(response) ? "empty" : "response received"));
                 var sw = JsonConvert.DeserializeObject<LoginRequestResponse>(response);
-                if (sw == null || sw.loginAttemptUuid.Length < 0)
+                if (sw == null || String.IsNullOrEmpty(sw.loginAttemptUuid))
                 {
-                    log.Error("Invalid End point type:" + sw.loginAttemptUuid);
-                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + sw.loginAttemptUuid);
+                    log.Error("Invalid End point type:" + sw?.loginAttemptUuid);
+                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + sw?.loginAttemptUuid);
                     await pipe.FlushAsync();
                     return;
                 }
-                if (sw == null || sw.loginAttemptSecret.Length < 0)
+                if (sw == null || String.IsNullOrEmpty(sw.loginAttemptSecret))
                 {
-                    log.Error("Invalid End point type:" + sw.loginAttemptSecret);
-                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + sw.loginAttemptSecret);
+                    log.Error("Invalid End point type:" + sw?.loginAttemptSecret);
+                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + sw?.loginAttemptSecret);
                     await pipe.FlushAsync();
                     return;
                 }

@@ -391,7 +391,7 @@ namespace BriroRio.Installation
 
         /// <summary>
         /// Deletes the DLLs if they are present; a locked file makes File.Delete throw, and
-        /// redirection is then left disabled.
+        /// redirection is turned back on all the same.
         /// </summary>
         public void DeleteFiles(string system64Folder, string system32Folder, Func<string, bool> log)
         {
@@ -405,19 +405,24 @@ namespace BriroRio.Installation
 
             string cpDll32FilePath = GetCpDllPath6432(system32Folder);
 
-            if (File.Exists(cpDll64FilePath))
+            try
             {
-                log($"Deleting: {cpDll64FilePath}");
-                File.Delete(cpDll64FilePath);
-            }
+                if (File.Exists(cpDll64FilePath))
+                {
+                    log($"Deleting: {cpDll64FilePath}");
+                    File.Delete(cpDll64FilePath);
+                }
 
-            if (File.Exists(cpDll32FilePath))
+                if (File.Exists(cpDll32FilePath))
+                {
+                    log($"Deleting: {cpDll32FilePath}");
+                    File.Delete(cpDll32FilePath);
+                }
+            }
+            finally
             {
-                log($"Deleting: {cpDll32FilePath}");
-                File.Delete(cpDll32FilePath);
+                Wow64RevertWow64FsRedirection(OldValue);
             }
-
-            Wow64RevertWow64FsRedirection(OldValue);
         }
 
         /// <summary>
