@@ -30,8 +30,8 @@ namespace VelvaBex.Util
         public CustomTWCPSettings GetObroMexSettings()
         {
             CustomTWCPSettings cpSettings = new CustomTWCPSettings();
-            using (RegistryKey hklm_32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey subKey = hklm_32.OpenSubKey(SETTINGS_KEY))
+            using (RegistryKey hklm_64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey subKey = hklm_64.OpenSubKey(SETTINGS_KEY))
             {
                 if (subKey != null)
                 {

@@ -81,31 +81,31 @@ namespace BriroRio.Installation
 
             // new FileInfo never returns null, so the 64-bit branch always runs; a missing source
             // file shows up as a copy failure.
-            FileInfo fiDLl64 = new FileInfo(Path.Combine(SourcePath64, TWCpProviderDllName));
+            FileInfo fiDll64 = new FileInfo(Path.Combine(SourcePath64, TWCpProviderDllName));
 
             // The 32-bit DLL is optional; a null or empty SourcePath32 skips its copy and logs a
             // warning.
-            FileInfo fiDLl32 = string.IsNullOrEmpty(SourcePath32) ? null : new FileInfo(Path.Combine(SourcePath32, TWCpProviderDllName));
+            FileInfo fiDll32 = string.IsNullOrEmpty(SourcePath32) ? null : new FileInfo(Path.Combine(SourcePath32, TWCpProviderDllName));
 
             string cpDll64FilePath = GetCpDllPath(system64Folder);
 
             string cpDll32FilePath = GetCpDllPath6432(system32Folder);
 
-            // This throws only when both DLLs are null, and fiDLl64 is never null.
-            if (fiDLl64 == null && fiDLl32 == null)
+            // This throws only when both DLLs are null, and fiDll64 is never null.
+            if (fiDll64 == null && fiDll32 == null)
             {
                 throw new Exception("No 64 or 32 bit DLL found in: " + SourcePath64);
             }
 
-            if (fiDLl64 != null)
+            if (fiDll64 != null)
             {
-                log($"Found 64 bit DLL: {fiDLl64.FullName} : copying to: {cpDll64FilePath}");
+                log($"Found 64 bit DLL: {fiDll64.FullName} : copying to: {cpDll64FilePath}");
                 // Copy errors are logged and swallowed, so a failed copy still lets the install go
                 // on to the registry steps.
                 try
                 {
                     // Overwrite is on, so reinstalling replaces an existing DLL.
-                    File.Copy(fiDLl64.FullName, cpDll64FilePath, true);
+                    File.Copy(fiDll64.FullName, cpDll64FilePath, true);
                     if (File.Exists(cpDll64FilePath))
                     {
                         log($"File copied.");
@@ -121,12 +121,12 @@ namespace BriroRio.Installation
                 log($"WARNING: No 64 bit DLL found.");
             }
 
-            if (fiDLl32 != null)
+            if (fiDll32 != null)
             {
-                log($"Found 32 bit DLL: {fiDLl32.FullName} copying to : {cpDll32FilePath}");
+                log($"Found 32 bit DLL: {fiDll32.FullName} copying to : {cpDll32FilePath}");
                 try
                 {
-                    File.Copy(fiDLl32.FullName, cpDll32FilePath, true);
+                    File.Copy(fiDll32.FullName, cpDll32FilePath, true);
                     if (File.Exists(cpDll32FilePath))
                     {
                         log($"File copied.");
@@ -168,8 +168,8 @@ namespace BriroRio.Installation
         /// </summary>
         public void SaveObroMexSettings(CredentialProviderSettings ObroMexSettings, Func<string, bool> log)
         {
-            using (RegistryKey hklm_32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey subKeyCP = hklm_32.CreateSubKey(SETTINGS_KEY))
+            using (RegistryKey hklm_64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey subKeyCP = hklm_64.CreateSubKey(SETTINGS_KEY))
             {
                 SaveObroMexSetting(subKeyCP, "TWServerUrl", ToProtectedString(stripTrailingBackSlash(ObroMexSettings.TWServerUrl)), log);
                 SaveObroMexSetting(subKeyCP, "TWClientID", ToProtectedString(ObroMexSettings.TWClientID), log);
@@ -184,8 +184,8 @@ namespace BriroRio.Installation
         }
         public void SaveObroMexSettings(CredentialProviderSettings ObroMexSettings)
         {
-            using (RegistryKey hklm_32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey subKeyCP = hklm_32.CreateSubKey(SETTINGS_KEY))
+            using (RegistryKey hklm_64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey subKeyCP = hklm_64.CreateSubKey(SETTINGS_KEY))
             {
                 SaveObroMexSetting(subKeyCP, "TWServerUrl", ToProtectedString(stripTrailingBackSlash(ObroMexSettings.TWServerUrl)));
                 SaveObroMexSetting(subKeyCP, "TWClientID", ToProtectedString(ObroMexSettings.TWClientID));
@@ -203,8 +203,8 @@ namespace BriroRio.Installation
         public CredentialProviderSettings GetObroMexSettings()
         {
             CredentialProviderSettings cpSettings = new CredentialProviderSettings();
-            using (RegistryKey hklm_32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey subKey = hklm_32.OpenSubKey(SETTINGS_KEY))
+            using (RegistryKey hklm_64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey subKey = hklm_64.OpenSubKey(SETTINGS_KEY))
             {
                 if (subKey != null)
                 {
@@ -262,8 +262,8 @@ namespace BriroRio.Installation
             try
             {
                 // check cp has been allowed.
-                using (RegistryKey hklm_32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (RegistryKey subKey = hklm_32.OpenSubKey(ProviderKey))
+                using (RegistryKey hklm_64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey subKey = hklm_64.OpenSubKey(ProviderKey))
                 {
                     // The provider key's default value must equal the class name exactly.
                     if (subKey == null || (subKey.GetValue("") as string) != TWCpProviderClassName)
@@ -337,23 +337,23 @@ namespace BriroRio.Installation
         {
             log("Writing registry entries...");
 
-            using (RegistryKey hklm_32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey subKeyCP = hklm_32.CreateSubKey(ProviderKey))
+            using (RegistryKey hklm_64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey subKeyCP = hklm_64.CreateSubKey(ProviderKey))
             {
                 log($"{subKeyCP.ToString()} @=> {TWCpProviderClassName}");
                 subKeyCP.SetValue("", TWCpProviderClassName);
             }
 
 
-            using (RegistryKey hklm_32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey subKeyClassMap = hklm_32.CreateSubKey(MACHINE_CLASSES_BASE + "\\" + ClsidRoot))
+            using (RegistryKey hklm_64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey subKeyClassMap = hklm_64.CreateSubKey(MACHINE_CLASSES_BASE + "\\" + ClsidRoot))
             {
                 log($"{subKeyClassMap.ToString()} @=> {TWCpProviderClassName}");
                 subKeyClassMap.SetValue("", TWCpProviderClassName);
             }
 
-            using (RegistryKey hklm_32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey subKeyClassMap = hklm_32.CreateSubKey(MACHINE_CLASSES_BASE + "\\" + ClsidRoot + "\\InprocServer32"))
+            using (RegistryKey hklm_64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey subKeyClassMap = hklm_64.CreateSubKey(MACHINE_CLASSES_BASE + "\\" + ClsidRoot + "\\InprocServer32"))
             {
                 log($"{subKeyClassMap.ToString()} @=> {TWCpProviderDllName}");
                 // InprocServer32 holds only the bare DLL file name, so the library is looked up
