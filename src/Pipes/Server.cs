@@ -504,8 +504,8 @@ namespace VelvaBex.Pipes
                     pDomain = m_parser.GetObromexIniSetting(userName, "DOMAIN");
                 }
 
-                byte[] inputkeydhcode = ObroMexCryptoLib.InputedKeySeg(code);
-                string password_txt = ObroMexCryptoLib.DecryptPassword(ObroMexCryptoLib.StringHexToByteArray(ScrambledAesKey), inputkeydhcode, ObroMexCryptoLib.StringHexToByteArray(initializationVector), ObroMexCryptoLib.StringHexToByteArray(encryptedProtectedPassword));
+                byte[] inputKeySeg = ObroMexCryptoLib.InputedKeySeg(code);
+                string password_txt = ObroMexCryptoLib.DecryptPassword(ObroMexCryptoLib.StringHexToByteArray(ScrambledAesKey), inputKeySeg, ObroMexCryptoLib.StringHexToByteArray(initializationVector), ObroMexCryptoLib.StringHexToByteArray(encryptedProtectedPassword));
                 var PublicKeyHeaders = string.Empty;
                 if (publicKeyType == "EC")
                 {
@@ -534,8 +534,8 @@ namespace VelvaBex.Pipes
                             m_parser.AddObromexIniSetting(userName, "ENCRYPTEDPROTECTEDPASSWORD", ObroMexCryptoLib.ByteArrayToStringHex(encryptedProtectedPassword_Aes));
                             byte[] ScrambledAesKey_Aes = ObroMexCryptoLib.ScrambleAeskey(myAes);
                             m_parser.AddObromexIniSetting(userName, "SCRAMBLEDAESKEY", ObroMexCryptoLib.ByteArrayToStringHex(ScrambledAesKey_Aes));
-                            string encryptpartedTWPublicKey = ObroMexCryptoLib.EncryptPassword(myAes);
-                            encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(publicKey, encryptpartedTWPublicKey, publicKeyType, PublicKeyHeaders, log);
+                            string segToEncrypt = ObroMexCryptoLib.KeySegToEncrypt(myAes);
+                            encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(publicKey, segToEncrypt, publicKeyType, PublicKeyHeaders, log);
                             m_parser.AddObromexIniSetting(userName, "ENCRYPTEDSEGMENT", encryptedSegment);
                             m_parser.SaveObromexIniSetting();
                         }
@@ -703,8 +703,8 @@ namespace VelvaBex.Pipes
                                     m_parser.AddObromexIniSetting(ulog, "ENCRYPTEDPROTECTEDPASSWORD", ObroMexCryptoLib.ByteArrayToStringHex(encryptedProtectedPassword_Aes));
                                     byte[] ScrambledAesKey_Aes = ObroMexCryptoLib.ScrambleAeskey(myAes);
                                     m_parser.AddObromexIniSetting(ulog, "SCRAMBLEDAESKEY", ObroMexCryptoLib.ByteArrayToStringHex(ScrambledAesKey_Aes));
-                                    string encryptpartedTWPublicKey = ObroMexCryptoLib.EncryptPassword(myAes);
-                                    encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(samplePublicKey, encryptpartedTWPublicKey, publicKeyType, PublicKeyHeaders, log);
+                                    string segToEncrypt = ObroMexCryptoLib.KeySegToEncrypt(myAes);
+                                    encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(samplePublicKey, segToEncrypt, publicKeyType, PublicKeyHeaders, log);
                                     m_parser.AddObromexIniSetting(ulog, "ENCRYPTEDSEGMENT", encryptedSegment);
                                     m_parser.SaveObromexIniSetting();
                                 }

@@ -50,21 +50,21 @@ namespace VelvaBex.Util
             return keySeg;
         }
 
-        public static String EncryptPassword(Aes myAes)
+        public static String KeySegToEncrypt(Aes myAes)
         {
-            string EncryptedPW = "";
+            string keySegCode = "";
             for (int i = 5; i < 9; i++)
             {
                 string s= Convert.ToString(myAes.Key[i]);
                 int x = s.Length;
                 if (x > 2)
-                    EncryptedPW += s;
+                    keySegCode += s;
                 else if (x == 2)
-                    EncryptedPW += "0"+ s;
+                    keySegCode += "0"+ s;
                 else if (x == 1)
-                    EncryptedPW += "00"+ s;
+                    keySegCode += "00"+ s;
             }
-            return EncryptedPW;
+            return keySegCode;
         }
 
         public static byte[] InputedKeySeg(string DecryptedKeySeg)
@@ -72,15 +72,15 @@ namespace VelvaBex.Util
             byte[] keySegByteArray = new byte[4];
             if (DecryptedKeySeg != null)
             {
-                char[] splitKeySefChars = new char[DecryptedKeySeg.Length];
+                char[] splitKeySegChars = new char[DecryptedKeySeg.Length];
                 for (int i = 0; i < DecryptedKeySeg.Length; i++)
                 {
-                    splitKeySefChars[i] = DecryptedKeySeg[i];
+                    splitKeySegChars[i] = DecryptedKeySeg[i];
                 }
                 for (int i = 0; i < 4; i++)
                 {
                     int j = i * 3;
-                    string bm = splitKeySefChars[j].ToString()+ splitKeySefChars[j + 1].ToString() + splitKeySefChars[j + 2].ToString();
+                    string bm = splitKeySegChars[j].ToString()+ splitKeySegChars[j + 1].ToString() + splitKeySegChars[j + 2].ToString();
                     keySegByteArray[i] =Convert.ToByte(bm);
                 }
             }

@@ -68,7 +68,7 @@ namespace VelvaBex.Tests
                     ObroMexCryptoLib.EncryptProtectedPasswordToBytes_Aes("Pa55,word", aes.Key, aes.IV)));
                 ini.AddObromexIniSetting("carol", "SCRAMBLEDAESKEY", ObroMexCryptoLib.ByteArrayToStringHex(ObroMexCryptoLib.ScrambleAeskey(aes)));
                 ini.SaveObromexIniSetting();
-                code = ObroMexCryptoLib.EncryptPassword(aes);
+                code = ObroMexCryptoLib.KeySegToEncrypt(aes);
             }
             string stored = File.ReadAllText(Service.IniPath);
 
