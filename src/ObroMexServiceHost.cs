@@ -15,7 +15,7 @@ namespace VelvaBex
     public class ObroMexServiceHost : ServiceBase
     {
         private log4net.ILog log;
-        private ObroMexPipeServer<string> tService;
+        private ObroMexPipeServer<string> pipeServer;
         private bool bRunning;
         private System.ComponentModel.IContainer components;
 
@@ -69,7 +69,7 @@ namespace VelvaBex
         }
 
         /// <summary>
-        /// Every session change builds and starts a new pipe server and overwrites tService without
+        /// Every session change builds and starts a new pipe server and overwrites pipeServer without
         /// stopping the previous one.
         /// </summary>
         protected override void OnSessionChange(SessionChangeDescription changeDescription)
@@ -90,7 +90,7 @@ namespace VelvaBex
         {
             bRunning = true;
 
-            PipeSecurity pipeSa = new PipeSecurity();
+            PipeSecurity pipeSecurity = new PipeSecurity();
 
             // SYSTEM gets read/write only; NetworkService, the account the service runs as, and
             // Administrators get full control.
@@ -98,13 +98,13 @@ namespace VelvaBex
             var sidNetworkSvc = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null); //"NT AUTHORITY\NETWORK SERVICE"
             var sidAdmins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null); //Builtin\Administrators
 
-            pipeSa.AddAccessRule(new PipeAccessRule(sidSystem, PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            pipeSa.AddAccessRule(new PipeAccessRule(sidNetworkSvc, PipeAccessRights.FullControl, AccessControlType.Allow));
-            pipeSa.AddAccessRule(new PipeAccessRule(sidAdmins, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(sidSystem, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(sidNetworkSvc, PipeAccessRights.FullControl, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(sidAdmins, PipeAccessRights.FullControl, AccessControlType.Allow));
 
             // The pipe name matches the service name "VelvaBex".
-            tService = new ObroMexPipeServer<string>("VelvaBex", pipeSa);
-            tService.Start();
+            pipeServer = new ObroMexPipeServer<string>("VelvaBex", pipeSecurity);
+            pipeServer.Start();
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace VelvaBex
         public void PreStop()
         {
             bRunning = false;
-            tService.Stop();
+            pipeServer.Stop();
         }
 
         public void MonitorPipe()

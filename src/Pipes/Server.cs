@@ -40,7 +40,7 @@ namespace VelvaBex.Pipes
         private ObromexIniParser m_parser;
         private string redirectUri = "https://windows.cp.example";
         private string PublicKeyHeaders = string.Empty;
-        private string samplePublicKey = string.Empty;
+        private string userPublicKey = string.Empty;
 
         public Server(string pipeName, PipeSecurity pipeSecurity)
         {
@@ -235,7 +235,7 @@ namespace VelvaBex.Pipes
             try
             {
                 var state = Guid.NewGuid().ToString("N");
-                string logdata;
+                string content;
                 if(usertype.ToUpper()!= "ENTRA ID USER")
                 {
                     email = usertype;
@@ -243,7 +243,7 @@ namespace VelvaBex.Pipes
                 // Get System Info
                 var sysInfo = SystemInfoBuilder.Build(cpSettings.TWVersion);
 
-                logdata = JsonConvert.SerializeObject(new ActivationRequest()
+                content = JsonConvert.SerializeObject(new ActivationRequest()
                 {
                     activationCode = code,
                     system = new ActivationRequest.System
@@ -267,7 +267,7 @@ namespace VelvaBex.Pipes
                         }
                     }
                 });
-                var result = PostUrl(svrUrl, logdata, 30000);
+                var result = PostUrl(svrUrl, content, 30000);
                 log.Debug("rec info to: " + (String.IsNullOrEmpty(result) ? "empty" : "response received"));
                 if (String.IsNullOrEmpty(result) || result.Contains("error"))
                 {
@@ -302,15 +302,15 @@ namespace VelvaBex.Pipes
             try
             {
                 var state = Guid.NewGuid().ToString("N");
-                string email_temp;
-                email_temp = email;
+                string emailAddress;
+                emailAddress = email;
                 if (usertype.ToUpper() != "ENTRA ID USER")
                 {
                     email = usertype;
                 }
-                var logdata = JsonConvert.SerializeObject(new RegisterNewUserRequest()
+                var content = JsonConvert.SerializeObject(new RegisterNewUserRequest()
                 {
-                    emailAddress=email_temp,
+                    emailAddress=emailAddress,
                     msft = new RegisterNewUserRequest.Msft
                     {
                         domainName = domain,
@@ -320,7 +320,7 @@ namespace VelvaBex.Pipes
 
             });
 
-                var result = PostUrlWithHeader(svrUrl, logdata, clientid, secret, 30000);
+                var result = PostUrlWithHeader(svrUrl, content, clientid, secret, 30000);
                 log.Debug("rec : " + result);
                 if (String.IsNullOrEmpty(result) || result.Contains("error"))
                 {
@@ -370,7 +370,7 @@ namespace VelvaBex.Pipes
                 {
                     // Get System Info 
                     var sysInfo = SystemInfoBuilder.Build(cpSettings.TWVersion);
-                    var logdata = JsonConvert.SerializeObject(new UsersyncRequest()
+                    var content = JsonConvert.SerializeObject(new UsersyncRequest()
                     {
 
                         system = new UsersyncRequest.System
@@ -387,7 +387,7 @@ namespace VelvaBex.Pipes
 
 
                     });
-                    var response = PutUrlWithHeader(svrUrl, logdata, cpSettings.TWClientID, cpSettings.TWSecret, 30000);
+                    var response = PutUrlWithHeader(svrUrl, content, cpSettings.TWClientID, cpSettings.TWSecret, 30000);
                 }
                 catch (Exception ex)
                 {
@@ -407,7 +407,7 @@ namespace VelvaBex.Pipes
             }
             try
             {
-                var logdata = JsonConvert.SerializeObject(new LoginOfflineRequestResponse()
+                var content = JsonConvert.SerializeObject(new LoginOfflineRequestResponse()
                 {
                     applicationName = "TWCP",
                     applicationType = "OIDC - Windows Credential Provider",
@@ -415,8 +415,8 @@ namespace VelvaBex.Pipes
                     currentuser = userName,
                     code = code
                 });
-                var sw = JsonConvert.DeserializeObject<LoginOfflineRequestResponse>(logdata);
-                await pipe.WriteLineAsync(string.Format("{0},{1}", sw.currentuser,sw.code));
+                var offlineResponse = JsonConvert.DeserializeObject<LoginOfflineRequestResponse>(content);
+                await pipe.WriteLineAsync(string.Format("{0},{1}", offlineResponse.currentuser,offlineResponse.code));
                 await pipe.FlushAsync();
                 return;
             }
@@ -433,36 +433,36 @@ namespace VelvaBex.Pipes
             var cpInst = new CustomTWCPInstaller();
             var cpSettings = cpInst.GetObroMexSettings();
 
-            var api1Url = "/endpoint-api/v1/oidc/authorization";
+            var apiPath = "/endpoint-api/v1/oidc/authorization";
             try
             {
                 var state = Guid.NewGuid().ToString("N");
-                var authRequest = string.Format("{0}{1}?client_id={2}&response_type=code&scope=openid&state={3}&redirect_uri={4}", cpSettings.TWServerUrl, api1Url, cpSettings.TWClientID, state, redirectUri);
+                var authRequest = string.Format("{0}{1}?client_id={2}&response_type=code&scope=openid&state={3}&redirect_uri={4}", cpSettings.TWServerUrl, apiPath, cpSettings.TWClientID, state, redirectUri);
                 var response = GetUrl(authRequest, 20000);
                 log.Debug("recieved auth " + (String.IsNullOrEmpty(response) ? "empty" : "response received"));
-                var sw = JsonConvert.DeserializeObject<LoginRequestResponse>(response);
-                if (sw == null || String.IsNullOrEmpty(sw.loginAttemptUuid))
+                var loginResponse = JsonConvert.DeserializeObject<LoginRequestResponse>(response);
+                if (loginResponse == null || String.IsNullOrEmpty(loginResponse.loginAttemptUuid))
                 {
-                    log.Error("Invalid End point type:" + sw?.loginAttemptUuid);
-                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + sw?.loginAttemptUuid);
+                    log.Error("Invalid End point type:" + loginResponse?.loginAttemptUuid);
+                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + loginResponse?.loginAttemptUuid);
                     await pipe.FlushAsync();
                     return;
                 }
-                if (sw == null || String.IsNullOrEmpty(sw.loginAttemptSecret))
+                if (loginResponse == null || String.IsNullOrEmpty(loginResponse.loginAttemptSecret))
                 {
-                    log.Error("Invalid End point type:" + sw?.loginAttemptSecret);
-                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + sw?.loginAttemptSecret);
+                    log.Error("Invalid End point type:" + loginResponse?.loginAttemptSecret);
+                    await pipe.WriteLineAsync("Error,Invalid Endpoint type: " + loginResponse?.loginAttemptSecret);
                     await pipe.FlushAsync();
                     return;
                 }
-                if (sw != null && sw.lastSyncedAt != null)
+                if (loginResponse != null && loginResponse.lastSyncedAt != null)
                 {
-                    if (System.DateTime.Now.AddDays(-1) > Convert.ToDateTime(sw.lastSyncedAt))
+                    if (System.DateTime.Now.AddDays(-1) > Convert.ToDateTime(loginResponse.lastSyncedAt))
                     {
                         RequestSyncAttemptWithoutPipe();
                     }
                 }
-                await pipe.WriteLineAsync(string.Format("{0},{1},{2}", sw.loginAttemptUuid,sw.loginAttemptSecret,state));
+                await pipe.WriteLineAsync(string.Format("{0},{1},{2}", loginResponse.loginAttemptUuid,loginResponse.loginAttemptSecret,state));
                 await pipe.FlushAsync();
                 return;
             }
@@ -506,14 +506,14 @@ namespace VelvaBex.Pipes
 
                 byte[] inputKeySeg = ObroMexCryptoLib.InputedKeySeg(code);
                 string password_txt = ObroMexCryptoLib.DecryptPassword(ObroMexCryptoLib.StringHexToByteArray(ScrambledAesKey), inputKeySeg, ObroMexCryptoLib.StringHexToByteArray(initializationVector), ObroMexCryptoLib.StringHexToByteArray(encryptedProtectedPassword));
-                var PublicKeyHeaders = string.Empty;
+                var publicKeyHeaders = string.Empty;
                 if (publicKeyType == "EC")
                 {
-                    PublicKeyHeaders = publicKey;
+                    publicKeyHeaders = publicKey;
                 }
                 else
                 {
-                    PublicKeyHeaders = "-----BEGIN PUBLIC KEY-----\r\n" + publicKey + "\r\n-----END PUBLIC KEY-----\r\n";
+                    publicKeyHeaders = "-----BEGIN PUBLIC KEY-----\r\n" + publicKey + "\r\n-----END PUBLIC KEY-----\r\n";
                 }
                 m_parser = new ObromexIniParser(@"C:\\tini\\obromex.ini");
                 if (m_parser != null && password_txt.Length > 0)
@@ -535,7 +535,7 @@ namespace VelvaBex.Pipes
                             byte[] ScrambledAesKey_Aes = ObroMexCryptoLib.ScrambleAeskey(myAes);
                             m_parser.AddObromexIniSetting(userName, "SCRAMBLEDAESKEY", ObroMexCryptoLib.ByteArrayToStringHex(ScrambledAesKey_Aes));
                             string segToEncrypt = ObroMexCryptoLib.KeySegToEncrypt(myAes);
-                            encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(publicKey, segToEncrypt, publicKeyType, PublicKeyHeaders, log);
+                            encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(publicKey, segToEncrypt, publicKeyType, publicKeyHeaders, log);
                             m_parser.AddObromexIniSetting(userName, "ENCRYPTEDSEGMENT", encryptedSegment);
                             m_parser.SaveObromexIniSetting();
                         }
@@ -565,7 +565,7 @@ namespace VelvaBex.Pipes
         {
             var cpInst = new CustomTWCPInstaller();
             var cpSettings = cpInst.GetObroMexSettings();
-            var api1Url = "/endpoint-api/v1/loginAttempts/";
+            var apiPath = "/endpoint-api/v1/loginAttempts/";
             if (String.IsNullOrEmpty(loginAttemptSecret))
             {
                 var errmsg = string.Format("Error,{0}", "Invalid secret");
@@ -582,7 +582,7 @@ namespace VelvaBex.Pipes
             }
             try
             {
-                var authRequest = string.Format("{0}{1}{2}", cpSettings.TWServerUrl, api1Url, loginAttemptSecret);
+                var authRequest = string.Format("{0}{1}{2}", cpSettings.TWServerUrl, apiPath, loginAttemptSecret);
                 var resp = GetUrl(authRequest, 3000);
                 if (String.IsNullOrEmpty(resp))
                 {
@@ -610,15 +610,15 @@ namespace VelvaBex.Pipes
                 string svrUrl = cpSettings.TWServerUrl + "/endpoint-api/v1/oidc/token";
                 var content = JsonConvert.SerializeObject(req);
 
-                var recieved = PostUrl(svrUrl, content, 30000);
-                log.Debug("Recieved: " + (String.IsNullOrEmpty(recieved) ? "empty" : "response received"));
-                if (String.IsNullOrEmpty(recieved) || recieved.StartsWith("Error"))
+                var received = PostUrl(svrUrl, content, 30000);
+                log.Debug("Recieved: " + (String.IsNullOrEmpty(received) ? "empty" : "response received"));
+                if (String.IsNullOrEmpty(received) || received.StartsWith("Error"))
                 {
-                    await pipe.WriteLineAsync(recieved);
+                    await pipe.WriteLineAsync(received);
                     await pipe.FlushAsync();
                     return;
                 }
-                OIDCTokenResponse infoResp = JsonConvert.DeserializeObject<OIDCTokenResponse>(recieved);
+                OIDCTokenResponse infoResp = JsonConvert.DeserializeObject<OIDCTokenResponse>(received);
 
                 var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(
                     cpSettings.TWServerUrl + "/endpoint-api/v1/.well-known/openid-configuration",
@@ -645,7 +645,7 @@ namespace VelvaBex.Pipes
                 var domainclaim = principal.Claims.FirstOrDefault(cl => cl.Type == "http://obromex.com/claims/windows/cp/domain");
                 if (user != null && username != null && enc_cred != null)
                 {
-                    string ulog = username.Value;
+                    string userLogin = username.Value;
                     string enc_cred_val = enc_cred.Value;
                     // Normalize the domain claim: Azure AD / Entra ID variants map to "AzureAD".
                     string domainClaimValue = domainclaim != null ? domainclaim.Value : string.Empty;
@@ -673,13 +673,13 @@ namespace VelvaBex.Pipes
                         var publicKeyval = ParseStringwithBracket(publicKey.ToString());
                         if (publicKeyType == "RSA")
                         {
-                            samplePublicKey = publicKeyval;
-                            PublicKeyHeaders = "-----BEGIN PUBLIC KEY-----\r\n" + samplePublicKey + "\r\n-----END PUBLIC KEY-----\r\n";
+                            userPublicKey = publicKeyval;
+                            PublicKeyHeaders = "-----BEGIN PUBLIC KEY-----\r\n" + userPublicKey + "\r\n-----END PUBLIC KEY-----\r\n";
                         }
                         if (publicKeyType == "EC")
                         {
-                            samplePublicKey = publicKeyval;
-                            PublicKeyHeaders = samplePublicKey;
+                            userPublicKey = publicKeyval;
+                            PublicKeyHeaders = userPublicKey;
                         }
                         string encryptedSegment = string.Empty;
                         m_parser = new ObromexIniParser(@"C:\\tini\\obromex.ini");
@@ -689,23 +689,23 @@ namespace VelvaBex.Pipes
                             {
                                 try
                                 {
-                                    string machineUserId = m_parser.GetObromexIniSetting(ulog, "MACHINEUSERID");
+                                    string machineUserId = m_parser.GetObromexIniSetting(userLogin, "MACHINEUSERID");
                                     if (machineUserId != null)
                                     {
-                                        m_parser.AddObromexIniSetting(ulog, "MACHINEUSERID", machineUserId.ToString());
+                                        m_parser.AddObromexIniSetting(userLogin, "MACHINEUSERID", machineUserId.ToString());
                                     }
-                                    m_parser.AddObromexIniSetting(ulog, "DOMAIN", domainUserPart.ToString());
-                                    m_parser.AddObromexIniSetting(ulog, "PUBLICKEY", samplePublicKey.ToString());
+                                    m_parser.AddObromexIniSetting(userLogin, "DOMAIN", domainUserPart.ToString());
+                                    m_parser.AddObromexIniSetting(userLogin, "PUBLICKEY", userPublicKey.ToString());
 
-                                    m_parser.AddObromexIniSetting(ulog, "INITIALIZATIONVECTOR", ObroMexCryptoLib.ByteArrayToStringHex(myAes.IV));
-                                    m_parser.AddObromexIniSetting(ulog, "PUBLICKEYTYPE", publicKeyType);
+                                    m_parser.AddObromexIniSetting(userLogin, "INITIALIZATIONVECTOR", ObroMexCryptoLib.ByteArrayToStringHex(myAes.IV));
+                                    m_parser.AddObromexIniSetting(userLogin, "PUBLICKEYTYPE", publicKeyType);
                                     byte[] encryptedProtectedPassword_Aes = ObroMexCryptoLib.EncryptProtectedPasswordToBytes_Aes(cpInst.ToUnprotectedString(enc_cred_val), myAes.Key, myAes.IV);
-                                    m_parser.AddObromexIniSetting(ulog, "ENCRYPTEDPROTECTEDPASSWORD", ObroMexCryptoLib.ByteArrayToStringHex(encryptedProtectedPassword_Aes));
+                                    m_parser.AddObromexIniSetting(userLogin, "ENCRYPTEDPROTECTEDPASSWORD", ObroMexCryptoLib.ByteArrayToStringHex(encryptedProtectedPassword_Aes));
                                     byte[] ScrambledAesKey_Aes = ObroMexCryptoLib.ScrambleAeskey(myAes);
-                                    m_parser.AddObromexIniSetting(ulog, "SCRAMBLEDAESKEY", ObroMexCryptoLib.ByteArrayToStringHex(ScrambledAesKey_Aes));
+                                    m_parser.AddObromexIniSetting(userLogin, "SCRAMBLEDAESKEY", ObroMexCryptoLib.ByteArrayToStringHex(ScrambledAesKey_Aes));
                                     string segToEncrypt = ObroMexCryptoLib.KeySegToEncrypt(myAes);
-                                    encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(samplePublicKey, segToEncrypt, publicKeyType, PublicKeyHeaders, log);
-                                    m_parser.AddObromexIniSetting(ulog, "ENCRYPTEDSEGMENT", encryptedSegment);
+                                    encryptedSegment = ObroMexCryptoLib.EncryptKeySeg(userPublicKey, segToEncrypt, publicKeyType, PublicKeyHeaders, log);
+                                    m_parser.AddObromexIniSetting(userLogin, "ENCRYPTEDSEGMENT", encryptedSegment);
                                     m_parser.SaveObromexIniSetting();
                                 }
                                 catch (Exception ex)
@@ -719,7 +719,7 @@ namespace VelvaBex.Pipes
                     }
                     var resetpass = false;
 
-                    await pipe.WriteLineAsync(string.Format("User\t{0}\t{1}\t{2}\t{3}\tend", domainUserPart, ulog, cpInst.ToUnprotectedString(enc_cred_val), resetpass ? "1" : "0"));
+                    await pipe.WriteLineAsync(string.Format("User\t{0}\t{1}\t{2}\t{3}\tend", domainUserPart, userLogin, cpInst.ToUnprotectedString(enc_cred_val), resetpass ? "1" : "0"));
                     await pipe.FlushAsync();
                     return;
                 }
@@ -827,9 +827,9 @@ namespace VelvaBex.Pipes
             string allowedNumeric = "0123456789";
             string allowedSpecials = "!$<>^%";
 
-            StringBuilder upperAllowedChars = new StringBuilder(256);
+            StringBuilder allAllowedChars = new StringBuilder(256);
 
-            upperAllowedChars.Append(allowedSpecials).Append(allowedLowerChars).Append(allowedUpperChars).Append(allowedNumeric);
+            allAllowedChars.Append(allowedSpecials).Append(allowedLowerChars).Append(allowedUpperChars).Append(allowedNumeric);
 
             char[] chars = new char[passwordLength];
 
@@ -837,7 +837,7 @@ namespace VelvaBex.Pipes
             {
                 for (int i = 2; i < passwordLength - 2; i++)
                 {
-                    chars[i] = upperAllowedChars[NextRandom(rd, upperAllowedChars.Length)];
+                    chars[i] = allAllowedChars[NextRandom(rd, allAllowedChars.Length)];
                 }
                 chars[passwordLength - 2] = allowedLowerChars[NextRandom(rd, allowedLowerChars.Length)];
                 chars[passwordLength - 1] = allowedUpperChars[NextRandom(rd, allowedUpperChars.Length)];
