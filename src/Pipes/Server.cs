@@ -200,7 +200,7 @@ namespace VelvaBex.Pipes
             var cpSettings = cpInst.GetObroMexSettings();
             try
             {
-                await pipe.WriteLineAsync(string.Format("{0}", cpSettings.TWRegistrationStatus.ToString()));
+                await pipe.WriteLineAsync(cpSettings.TWRegistrationStatus.ToString());
                 await pipe.FlushAsync();
             }
             catch (Exception ex)
@@ -302,8 +302,7 @@ namespace VelvaBex.Pipes
             try
             {
                 var state = Guid.NewGuid().ToString("N");
-                string emailAddress;
-                emailAddress = email;
+                string emailAddress = email;
                 if (usertype.ToUpper() != "ENTRA ID USER")
                 {
                     email = usertype;
@@ -341,12 +340,12 @@ namespace VelvaBex.Pipes
                 {
                     try
                     {
-                        m_parser.AddObromexIniSetting(email, "DOMAIN", domain.ToString());
-                        m_parser.AddObromexIniSetting(email, "MACHINEUSERID", resp.machineUserId.ToString());
+                        m_parser.AddObromexIniSetting(email, "DOMAIN", domain);
+                        m_parser.AddObromexIniSetting(email, "MACHINEUSERID", resp.machineUserId);
                     }
                     catch (Exception ex)
                     {
-                        log.Error("Exception : " + ex.Message.ToString());
+                        log.Error("Exception : " + ex.Message);
                     }
                     m_parser.SaveObromexIniSetting();
                 }
@@ -387,7 +386,7 @@ namespace VelvaBex.Pipes
 
 
                     });
-                    var response = PutUrlWithHeader(svrUrl, content, cpSettings.TWClientID, cpSettings.TWSecret, 30000);
+                    PutUrlWithHeader(svrUrl, content, cpSettings.TWClientID, cpSettings.TWSecret, 30000);
                 }
                 catch (Exception ex)
                 {
@@ -400,8 +399,7 @@ namespace VelvaBex.Pipes
             bool enableTapToLogin = false;
             if (String.IsNullOrEmpty(userName) || String.IsNullOrEmpty(code))
             {
-                var errmsg = string.Format("Error,{0}", "Invalid userName Or Code");
-                pipe.WriteLine(errmsg);
+                pipe.WriteLine("Error,Invalid userName Or Code");
                 pipe.Flush();
                 return;
             }
@@ -485,8 +483,7 @@ namespace VelvaBex.Pipes
             string pDomain = string.Empty;
             if (String.IsNullOrEmpty(userDomain) || String.IsNullOrEmpty(userName) || String.IsNullOrEmpty(code))
             {
-                var errmsg = string.Format("Error,{0}", "Invalid params");
-                pipe.WriteLine(errmsg);
+                pipe.WriteLine("Error,Invalid params");
                 pipe.Flush();
                 return;
             }
@@ -525,7 +522,7 @@ namespace VelvaBex.Pipes
                             string machineUserId = m_parser.GetObromexIniSetting(userName, "MACHINEUSERID");
                             if (machineUserId != null)
                             {
-                                m_parser.AddObromexIniSetting(userName, "MACHINEUSERID", machineUserId.ToString());
+                                m_parser.AddObromexIniSetting(userName, "MACHINEUSERID", machineUserId);
                             }
 
 
@@ -541,7 +538,7 @@ namespace VelvaBex.Pipes
                         }
                         catch (Exception ex)
                         {
-                            log.Error("Exception : " + ex.Message.ToString());
+                            log.Error("Exception : " + ex.Message);
                         }
                     }
 
@@ -568,15 +565,13 @@ namespace VelvaBex.Pipes
             var apiPath = "/endpoint-api/v1/loginAttempts/";
             if (String.IsNullOrEmpty(loginAttemptSecret))
             {
-                var errmsg = string.Format("Error,{0}", "Invalid secret");
-                pipe.WriteLine(errmsg);
+                pipe.WriteLine("Error,Invalid secret");
                 pipe.Flush();
                 return;
             }
             if (String.IsNullOrEmpty(state))
             {
-                var errmsg = string.Format("Error,{0}", "Invalid state");
-                pipe.WriteLine(errmsg);
+                pipe.WriteLine("Error,Invalid state");
                 pipe.Flush();
                 return;
             }
@@ -624,7 +619,7 @@ namespace VelvaBex.Pipes
                     cpSettings.TWServerUrl + "/endpoint-api/v1/.well-known/openid-configuration",
                     new OpenIdConnectConfigurationRetriever());
 
-                var oidcWellKnownEndpoints = await configurationManager.GetConfigurationAsync(CancellationToken.None); ;
+                var oidcWellKnownEndpoints = await configurationManager.GetConfigurationAsync(CancellationToken.None);
 
                 var validationParameters = new TokenValidationParameters
                 {
@@ -670,7 +665,7 @@ namespace VelvaBex.Pipes
                         var publicKey = loginResponse.publicKey;
                         var publicKeyType = loginResponse.publicKeyType;
                         var aliasUser = principal.Claims.FirstOrDefault(cl => cl.Type == "http://obromex.com/claims/windows/cp/alias_user").Value;
-                        var publicKeyval = ParseStringwithBracket(publicKey.ToString());
+                        var publicKeyval = ParseStringwithBracket(publicKey);
                         if (publicKeyType == "RSA")
                         {
                             userPublicKey = publicKeyval;
@@ -692,10 +687,10 @@ namespace VelvaBex.Pipes
                                     string machineUserId = m_parser.GetObromexIniSetting(userLogin, "MACHINEUSERID");
                                     if (machineUserId != null)
                                     {
-                                        m_parser.AddObromexIniSetting(userLogin, "MACHINEUSERID", machineUserId.ToString());
+                                        m_parser.AddObromexIniSetting(userLogin, "MACHINEUSERID", machineUserId);
                                     }
-                                    m_parser.AddObromexIniSetting(userLogin, "DOMAIN", domainUserPart.ToString());
-                                    m_parser.AddObromexIniSetting(userLogin, "PUBLICKEY", userPublicKey.ToString());
+                                    m_parser.AddObromexIniSetting(userLogin, "DOMAIN", domainUserPart);
+                                    m_parser.AddObromexIniSetting(userLogin, "PUBLICKEY", userPublicKey);
 
                                     m_parser.AddObromexIniSetting(userLogin, "INITIALIZATIONVECTOR", ObroMexCryptoLib.ByteArrayToStringHex(myAes.IV));
                                     m_parser.AddObromexIniSetting(userLogin, "PUBLICKEYTYPE", publicKeyType);
@@ -710,7 +705,7 @@ namespace VelvaBex.Pipes
                                 }
                                 catch (Exception ex)
                                 {
-                                    log.Error("Exception : " + ex.Message.ToString());
+                                    log.Error("Exception : " + ex.Message);
                                 }
                             }
 
@@ -739,7 +734,7 @@ namespace VelvaBex.Pipes
         }
         private string ParseString(string pstring)
         {
-            string retdata = pstring.ToString();
+            string retdata = pstring;
             int n = retdata.IndexOf(":");
             if (n > 0)
             {
@@ -749,7 +744,7 @@ namespace VelvaBex.Pipes
         }
         private string ParseStringwithBracket(string pstring)
         {
-            string retdata = pstring.ToString();
+            string retdata = pstring;
             int n = retdata.IndexOf("{");
             if (n > 0)
             {
@@ -892,7 +887,7 @@ namespace VelvaBex.Pipes
             client.ContentLength = postBytes.Length;
             using (var dataStream = client.GetRequestStream())
             {
-                dataStream.Write(postBytes, 0, (int)postBytes.Length);
+                dataStream.Write(postBytes, 0, postBytes.Length);
             }
             using (var resp = (HttpWebResponse)client.GetResponse())
             {
@@ -918,7 +913,7 @@ namespace VelvaBex.Pipes
             client.ContentLength = postBytes.Length;
             using (var dataStream = client.GetRequestStream())
             {
-                dataStream.Write(postBytes, 0, (int)postBytes.Length);
+                dataStream.Write(postBytes, 0, postBytes.Length);
             }
             using (var resp = (HttpWebResponse)client.GetResponse())
             {
@@ -942,7 +937,7 @@ namespace VelvaBex.Pipes
             client.ContentLength = postBytes.Length;
             using (var dataStream = client.GetRequestStream())
             {
-                dataStream.Write(postBytes, 0, (int)postBytes.Length);
+                dataStream.Write(postBytes, 0, postBytes.Length);
             }
             using (var resp = (HttpWebResponse)client.GetResponse())
             {

@@ -43,7 +43,7 @@ namespace VelvaBex.Util
                     cpSettings.MachineUserID = ToUnprotectedString(GetObroMexSetting(subKey, "MachineUserID")).Trim();
                     cpSettings.TWVersion = ToUnprotectedString(GetObroMexSetting(subKey, "TWVersion")).Trim();
                     string statusValue = GetObroMexSetting(subKey, "TWRegistrationStatus").Trim();
-                    cpSettings.TWRegistrationStatus = !string.IsNullOrEmpty(statusValue) && statusValue == "true" ? true : false;
+                    cpSettings.TWRegistrationStatus = statusValue == "true";
                 }
             }
             return cpSettings;

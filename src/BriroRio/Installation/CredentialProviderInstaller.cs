@@ -218,7 +218,7 @@ namespace BriroRio.Installation
                     cpSettings.TWVersion = ToUnprotectedString(GetObroMexSetting(subKey, "TWVersion")).Trim();
                     string statusValue = GetObroMexSetting(subKey, "TWRegistrationStatus").Trim();
                     // Only the exact lowercase text "true" counts as registered.
-                    cpSettings.TWRegistrationStatus = !string.IsNullOrEmpty(statusValue) && statusValue == "true" ? true : false;
+                    cpSettings.TWRegistrationStatus = statusValue == "true";
                 }
             }
             return cpSettings;
@@ -359,7 +359,7 @@ namespace BriroRio.Installation
                 // InprocServer32 holds only the bare DLL file name, so the library is looked up
                 // through the system path.
                 subKeyClassMap.SetValue("", TWCpProviderDllName);
-                log($"{subKeyClassMap.ToString()} {"ThreadingModel"} => {"Apartment"}");
+                log($"{subKeyClassMap.ToString()} ThreadingModel => Apartment");
                 // The value "Apartment" marks the COM class as single-threaded apartment.
                 subKeyClassMap.SetValue("ThreadingModel", "Apartment");
             }
@@ -384,7 +384,7 @@ namespace BriroRio.Installation
             {
                 log($"{subKeyClassMap.ToString()} @=> {TWCpProviderDllName}");
                 subKeyClassMap.SetValue("", TWCpProviderDllName);
-                log($"{subKeyClassMap.ToString()} {"ThreadingModel"} => {"Apartment"}");
+                log($"{subKeyClassMap.ToString()} ThreadingModel => Apartment");
                 subKeyClassMap.SetValue("ThreadingModel", "Apartment");
             }
         }
