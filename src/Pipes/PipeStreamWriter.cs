@@ -35,17 +35,10 @@ namespace VelvaBex.Pipes
 		/// <returns>A byte array containing the serialized object</returns>
 		private byte[] Serialize(T obj)
 		{
-			try
+			using (MemoryStream stream = new MemoryStream())
 			{
-				using (MemoryStream stream = new MemoryStream())
-				{
-					_binaryFormatter.Serialize(stream, obj);
-					return stream.ToArray();
-				}
-			}
-			catch
-			{
-				throw;
+				_binaryFormatter.Serialize(stream, obj);
+				return stream.ToArray();
 			}
 		}
 

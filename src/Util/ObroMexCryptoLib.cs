@@ -223,14 +223,7 @@ namespace VelvaBex.Util
 
                             // Read the decrypted bytes from the decrypting stream
                             // and place them in a string.
-                            try
-                            {
-                                plaintext = srDecrypt.ReadToEnd();
-                            }
-                            catch (Exception)
-                            {
-                                throw;
-                            }
+                            plaintext = srDecrypt.ReadToEnd();
 
 
                         }
